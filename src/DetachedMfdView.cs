@@ -11,7 +11,7 @@ internal sealed class DetachedMfdView : IDisposable
     /// <summary>
     /// The renderer draws into this view's window, and Side picks which region it shows.
     /// </summary>
-    public DetachedMfdView(MfdViewMode side, IntPtr owner, DetachedMfdPlacement placement, Action<DetachedMfdPlacement> placementChanged)
+    public DetachedMfdView(MfdViewMode side, IntPtr owner, DetachedMfdPlacement? placement, Action<DetachedMfdPlacement> placementChanged)
     {
         _window = new DetachedMfdWindow(side, owner, placement, placementChanged);
         try

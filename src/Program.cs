@@ -238,7 +238,7 @@ internal static class Program
     /// <summary>
     /// None means the main window shows no display.
     /// </summary>
-    private static MfdViewMode EffectiveMainViewMode(MfdViewMode selected, bool leftDetached, bool rightDetached) =>
+    internal static MfdViewMode EffectiveMainViewMode(MfdViewMode selected, bool leftDetached, bool rightDetached) =>
         selected switch
         {
             MfdViewMode.Left => leftDetached ? MfdViewMode.None : MfdViewMode.Left,
@@ -253,7 +253,7 @@ internal static class Program
     /// Matching is trimmed and case-insensitive. The first recognised argument wins, unrecognised
     /// ones are ignored, and the default is Both.
     /// </summary>
-    private static MfdViewMode ParseViewMode(IEnumerable<string> arguments)
+    internal static MfdViewMode ParseViewMode(IEnumerable<string> arguments)
     {
         foreach (var argument in arguments)
             switch (argument.Trim().ToLowerInvariant())
@@ -278,7 +278,7 @@ internal static class Program
     /// <summary>
     /// Help flags are compared exactly: case-sensitive and untrimmed.
     /// </summary>
-    private static bool HasHelpArgument(IEnumerable<string> arguments) =>
+    internal static bool HasHelpArgument(IEnumerable<string> arguments) =>
         arguments.Any(argument => argument is "--help" or "-h" or "/?");
 
     private static string ModeName(MfdViewMode mode) =>
