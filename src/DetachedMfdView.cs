@@ -39,7 +39,7 @@ internal sealed class DetachedMfdView : IDisposable
     {
         ApplyPendingResize();
         if (IsClosed) return;
-        _renderer.PresentBlack(_window.ActiveSizeOverlay);
+        _renderer.PresentBlack(_window.ActiveSizeOverlay ?? status);
         _window.SetTitle($"BMS MFD GDI - {SideName} - {status}");
     }
 
