@@ -40,10 +40,10 @@ internal sealed class DetachedMfdView : IDisposable
         ApplyPendingResize();
         if (IsClosed) return;
         _renderer.PresentBlack(_window.ActiveSizeOverlay ?? status);
-        _window.SetTitle($"BMS MFD GDI - {SideName} - {status}");
+        _window.SetTitle($"{ViewerIdentity.WindowTitlePrefix} - {SideName} - {status}");
     }
 
-    public void SetLiveTitle(int exportFps) => _window.SetTitle($"BMS MFD GDI - {SideName} - LIVE RTT {exportFps}");
+    public void SetLiveTitle(int exportFps) => _window.SetTitle($"{ViewerIdentity.WindowTitlePrefix} - {SideName} - LIVE RTT {exportFps}");
 
     /// <summary>
     /// Any side other than Left is labelled as right.

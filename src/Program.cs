@@ -8,7 +8,7 @@ namespace BmsMfdD3D9Viewer;
 /// </summary>
 internal static class Program
 {
-    private const string HelpText = "BMS Live Monitor - MFD GDI Viewer 1.4.0\n2026 by RenriZa\n\nEigenständiger Viewer für Falcon BMS 4.38.\n\nMFD-Auswahl: Menü MFD oder Tasten L, R und B\nLoslösen: Menü Fenster\nLosgelöstes MFD bewegen: anklicken, festhalten und ziehen\nLosgelöstes MFD skalieren: Strg + Mausrad, je Raster genau 1 px\nZurückholen: Esc oder Rechtsklick\nPosition und Größe bleiben bis zum Zurückholen gespeichert.\nSystemtray: Minimieren oder X blendet den Viewer aus; Tray-Klick stellt ihn wieder her.\nTray-Rechtsklick: Anzeigen, Ausblenden oder Beenden.\nHauptfenster skalieren: Fensterrand ziehen\nBeenden: Escape\n\nStartparameter:\n  --left   Linkes MFD\n  --right  Rechtes MFD\n  --both   Beide MFDs";
+    private const string HelpText = $"{ViewerIdentity.ProductName} {ViewerIdentity.Version}\n2026 by RenriZa\n\nEigenständiger Viewer für Falcon BMS 4.38.\n\nMFD-Auswahl: Menü MFD oder Tasten L, R und B\nLoslösen: Menü Fenster\nLosgelöstes MFD bewegen: anklicken, festhalten und ziehen\nLosgelöstes MFD skalieren: Strg + Mausrad, je Raster genau 1 px\nZurückholen: Esc oder Rechtsklick\nPosition und Größe bleiben bis zum Zurückholen gespeichert.\nSystemtray: Minimieren oder X blendet den Viewer aus; Tray-Klick stellt ihn wieder her.\nTray-Rechtsklick: Anzeigen, Ausblenden oder Beenden.\nHauptfenster skalieren: Fensterrand ziehen\nBeenden: Escape\n\nStartparameter:\n  --left   Linkes MFD\n  --right  Rechtes MFD\n  --both   Beide MFDs";
 
     [STAThread]
     private static int Main(string[] arguments)
@@ -29,7 +29,7 @@ internal static class Program
             // single display gets 600x600.
             var height = initialMode == MfdViewMode.Both ? 450 : 600;
             var width = initialMode == MfdViewMode.Both ? 900 : 600;
-            using var window = new NativeWindow("BMS MFD GDI VIEWER", width, height, initialMode);
+            using var window = new NativeWindow($"{ViewerIdentity.WindowTitlePrefix} VIEWER", width, height, initialMode);
             using var reader = new FalconRttReader();
             using var renderer = new MfdRenderer(window.Handle, window.ClientWidth, window.ClientHeight);
             DetachedMfdView? leftDetached = null;
@@ -149,7 +149,7 @@ internal static class Program
         {
             // When the variable is set, the full exception text is written to that file. A write
             // failure is ignored so the error dialog still appears.
-            var errorLogPath = Environment.GetEnvironmentVariable("RENRIZA_MFD_GDI_ERROR_PATH");
+            var errorLogPath = Environment.GetEnvironmentVariable(ViewerIdentity.ErrorLogEnvironmentVariable);
             if (!string.IsNullOrWhiteSpace(errorLogPath))
                 try { File.WriteAllText(errorLogPath, exception.ToString()); } catch { }
             NativeWindow.ShowError(exception.ToString());

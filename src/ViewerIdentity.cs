@@ -9,10 +9,6 @@ internal static class ViewerIdentity
     public const string Version = "1.4.0";
     public const string GraphicsApi = "GDI";
     public const string ApplicationId = "BmsMfdGdiViewer";
-    /// <summary>
-    /// Program and WindowLayoutStore use these variable names as literals, so renaming one requires
-    /// changing those literals too.
-    /// </summary>
     public const string LayoutEnvironmentVariable = "RENRIZA_MFD_GDI_LAYOUT_PATH";
     public const string ErrorLogEnvironmentVariable = "RENRIZA_MFD_GDI_ERROR_PATH";
     public const string ProductName = "BMS Live Monitor - MFD GDI Viewer";

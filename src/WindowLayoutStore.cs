@@ -19,11 +19,11 @@ internal static class WindowLayoutStore
     /// directory.
     /// </summary>
     public static string SettingsPath =>
-        Environment.GetEnvironmentVariable("RENRIZA_MFD_GDI_LAYOUT_PATH") is var configured && !string.IsNullOrWhiteSpace(configured)
+        Environment.GetEnvironmentVariable(ViewerIdentity.LayoutEnvironmentVariable) is var configured && !string.IsNullOrWhiteSpace(configured)
             ? Path.GetFullPath(configured)
             : Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "RenriZa", "BmsMfdGdiViewer", "window-layout.json");
+                "RenriZa", ViewerIdentity.ApplicationId, "window-layout.json");
 
     /// <summary>
     /// Load tolerates read failures and treats entries with size zero or less as absent. A lock
@@ -116,7 +116,7 @@ internal static class WindowLayoutStore
     {
         // The named mutex serialises access across processes in the same session. Waiting over 2 s
         // raises IOException.
-        using var mutex = new Mutex(false, MutexPrefix + "BmsMfdGdiViewer.WindowLayout");
+        using var mutex = new Mutex(false, MutexPrefix + ViewerIdentity.ApplicationId + ".WindowLayout");
         var acquired = false;
         try
         {
