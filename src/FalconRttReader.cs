@@ -53,18 +53,18 @@ internal sealed class FalconRttReader : IDisposable
         // The texture export starts with a 4-byte value followed by a descriptor whose own first
         // int is its size, so height, width, pitch and bit count are read at fixed offsets inside
         // that descriptor.
-        var descriptor = Marshal.ReadInt32(_textureView, 4);
+        var descriptor = Marshal.ReadInt32(_textureView, DescriptorOffset);
         var height = Math.Abs(Marshal.ReadInt32(_textureView, 12));
         var width = Math.Abs(Marshal.ReadInt32(_textureView, 16));
         var pitchBytes = Marshal.ReadInt32(_textureView, 20);
         var bitCount = Marshal.ReadInt32(_textureView, 88);
-        var pixelSize = U16(_secondaryView, SizeOffset);
-        var pixelSizeHeight = U16(_secondaryView, SizeOffset + 2);
+        var rttWidth = U16(_secondaryView, SizeOffset);
+        var rttHeight = U16(_secondaryView, SizeOffset + 2);
         // The descriptor is only trusted once it describes 32-bit pixels, a pitch covering at
         // least width*4 bytes, and a size matching RTT_size in FlightData2; e.g. width 1024 needs
         // pitch >= 4096.
         if (descriptor < 124 || width <= 0 || height <= 0 || pitchBytes < width * 4 ||
-            bitCount != 32 || pixelSize != width || pixelSizeHeight != height)
+            bitCount != 32 || rttWidth != width || rttHeight != height)
         {
             Status = "RTT-Texturbeschreibung ist noch nicht gültig";
             return false;
