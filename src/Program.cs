@@ -23,13 +23,13 @@ internal static class Program
                 return 0;
             }
 
-            var initialMode = ParseViewMode(arguments);
+            var selectedMode = ParseViewMode(arguments);
             using var timing = new ViewerScheduling();
             // Both mode opens a 900x450 client area, which is two 450x450 squares side by side. A
             // single display gets 600x600.
-            var height = initialMode == MfdViewMode.Both ? 450 : 600;
-            var width = initialMode == MfdViewMode.Both ? 900 : 600;
-            using var window = new NativeWindow($"{ViewerIdentity.WindowTitlePrefix} VIEWER", width, height, initialMode);
+            var height = selectedMode == MfdViewMode.Both ? 450 : 600;
+            var width = selectedMode == MfdViewMode.Both ? 900 : 600;
+            using var window = new NativeWindow($"{ViewerIdentity.WindowTitlePrefix} VIEWER", width, height, selectedMode);
             using var reader = new FalconRttReader();
             using var renderer = new MfdRenderer(window.Handle, window.ClientWidth, window.ClientHeight);
             DetachedMfdView? leftDetached = null;
@@ -56,13 +56,13 @@ internal static class Program
                     ReleaseClosedDetached(ref leftDetached, window);
                     ReleaseClosedDetached(ref rightDetached, window);
 
-                    if (window.TryConsumeViewMode(out var nextMode)) initialMode = nextMode;
+                    if (window.TryConsumeViewMode(out var nextMode)) selectedMode = nextMode;
                     if (window.TryConsumeDetachToggle(out var detachTarget)) ToggleDetached(detachTarget, window, ref leftDetached, ref rightDetached);
                     if (window.TryConsumeResize(out var newWidth, out var newHeight)) renderer.Resize(newWidth, newHeight);
 
                     // A detached display is removed from the main window. For example, Both with
                     // the left side detached leaves only Right there.
-                    var mode = EffectiveMainViewMode(initialMode, leftDetached is not null, rightDetached is not null);
+                    var mode = EffectiveMainViewMode(selectedMode, leftDetached is not null, rightDetached is not null);
                     var now = Stopwatch.GetTimestamp();
                     if (reader.TryGetLayout(out var layout))
                     {
@@ -105,11 +105,11 @@ internal static class Program
                         if (elapsed >= 1.0)
                         {
                             var frameRate = frames / elapsed;
-                            var ticksPerFrame = frames == 0 ? 0.0 : presentTicks * 1000.0 / Stopwatch.Frequency / frames;
+                            var totalMs = AverageMilliseconds(presentTicks, frames);
                             var uploadMs = AverageMilliseconds(uploadTicks, frames);
                             var blitMs = AverageMilliseconds(blitTicks, frames);
                             var showMs = AverageMilliseconds(showTicks, frames);
-                            window.SetTitle($"{ViewerIdentity.WindowTitlePrefix} - {ModeName(mode)} - RTT {layout.ExportFps} - FPS {frameRate:F1} - TOTAL {ticksPerFrame:F2} ms - UP {uploadMs:F2} - BLIT {blitMs:F2} - SHOW {showMs:F2}");
+                            window.SetTitle($"{ViewerIdentity.WindowTitlePrefix} - {ModeName(mode)} - RTT {layout.ExportFps} - FPS {frameRate:F1} - TOTAL {totalMs:F2} ms - UP {uploadMs:F2} - BLIT {blitMs:F2} - SHOW {showMs:F2}");
                             leftDetached?.SetLiveTitle(layout.ExportFps);
                             rightDetached?.SetLiveTitle(layout.ExportFps);
                             frames = 0;
