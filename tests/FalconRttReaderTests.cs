@@ -63,6 +63,10 @@ public sealed class FalconRttReaderTests
             process.Kill();
             process.WaitForExit();
             process.Dispose();
+            // Killed, the stand-in cannot remove its files under /dev/shm; on Windows its mappings end with it.
+            if (!OperatingSystem.IsWindows())
+                foreach (var area in new[] { "FalconSharedMemoryArea2", "FalconTexturesSharedMemoryArea" })
+                    File.Delete(Path.Combine("/dev/shm", area));
         }
     }
 }
